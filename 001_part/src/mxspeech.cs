@@ -668,6 +668,10 @@ internal static class MxSpeech
 
     private static string Post(string url, string contentType, byte[] body, string headerName, string headerValue)
     {
+        // MXSPEECH_CLOUD_URL (beside MXREC and MXSPEECH_MARK) sends the request to another address, with
+        // the service's own path and query.
+        string cloudUrl = Environment.GetEnvironmentVariable("MXSPEECH_CLOUD_URL");
+        if (!string.IsNullOrEmpty(cloudUrl)) url = cloudUrl.TrimEnd('/') + new Uri(url).PathAndQuery;
         // The request uses TLS 1.2 only.
         System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
         System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
