@@ -24,6 +24,7 @@ public class MxBleTests
     public void BridgeByNameEchoesThroughTheBoard()
     {
         const int port = 18741;
+        File.Delete(StatusFile(port));
         var p = Programs.Start("mxble", Radio(), "bridge", "board-7", port.ToString());
         var until = DateTime.UtcNow.AddSeconds(30);
         while (!(File.Exists(StatusFile(port)) && File.ReadAllText(StatusFile(port)) == "OK") && DateTime.UtcNow < until) Thread.Sleep(100);
