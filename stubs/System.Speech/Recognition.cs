@@ -133,7 +133,7 @@ namespace System.Speech.Recognition
         // Each input is a step that writes the 16 kHz mono 16-bit WAV for pocketsphinx to the given path.
         public void SetInputToWaveFile(string path)
         {
-            input = wav => { Tools.Run("sox", path, "-r", "16000", "-c", "1", "-b", "16", "-e", "signed-integer", wav); return wav; };
+            input = wav => { ToPocketsphinxWav(wav, path); return wav; };
         }
 
         public void SetInputToAudioStream(Stream audioSource, SpeechAudioFormatInfo audioFormat)
@@ -144,13 +144,18 @@ namespace System.Speech.Recognition
                 using (FileStream f = File.Create(raw)) audioSource.CopyTo(f);
                 try
                 {
-                    Tools.Run("sox", "-t", "raw", "-r", audioFormat.Rate.ToString(CultureInfo.InvariantCulture), "-e", audioFormat.Bits == AudioBitsPerSample.Eight ? "unsigned-integer" : "signed-integer",
-                        "-b", ((int)audioFormat.Bits).ToString(CultureInfo.InvariantCulture), "-c", ((int)audioFormat.Channels).ToString(CultureInfo.InvariantCulture), raw,
-                        "-r", "16000", "-c", "1", "-b", "16", wav);
+                    ToPocketsphinxWav(wav, "-t", "raw", "-r", audioFormat.Rate.ToString(CultureInfo.InvariantCulture), "-e", audioFormat.Bits == AudioBitsPerSample.Eight ? "unsigned-integer" : "signed-integer",
+                        "-b", ((int)audioFormat.Bits).ToString(CultureInfo.InvariantCulture), "-c", ((int)audioFormat.Channels).ToString(CultureInfo.InvariantCulture), raw);
                 }
                 finally { File.Delete(raw); }
                 return wav;
             };
+        }
+
+        /// <summary>sox turns the source (its format options and file) into the 16 kHz mono 16-bit WAV that pocketsphinx reads.</summary>
+        private static void ToPocketsphinxWav(string wav, params string[] source)
+        {
+            Tools.Run("sox", source.Concat(new[] { "-r", "16000", "-c", "1", "-b", "16", "-e", "signed-integer", wav }).ToArray());
         }
 
         /// <summary>The stand-in microphone: the WAV file named by STUB_MICROPHONE.</summary>
@@ -190,20 +195,20 @@ namespace System.Speech.Recognition
                     while ((line = p.StandardOutput.ReadLine()) != null)
                     {
                         Match word = WordLine.Match(line);
-                        if (!word.Success) { Report(text, posteriors); text = line.Trim(); posteriors.Clear(); }
+                        if (!word.Success) { Report(text); text = line.Trim(); posteriors.Clear(); }
                         else if (!word.Groups[1].Value.StartsWith("<") && !word.Groups[1].Value.StartsWith("[") && !word.Groups[1].Value.StartsWith("+"))
                             posteriors.Add(double.Parse(word.Groups[2].Value, CultureInfo.InvariantCulture));
                     }
                     p.WaitForExit();
-                    Report(text, posteriors);
+                    Report(text);
                     if (p.ExitCode != 0 && running != null)
                         throw new InvalidOperationException(string.Join(" ", log.Result.Split('\n').Where(l => l.StartsWith("ERROR") || l.StartsWith("FATAL"))));
-                    string Spelled(string heard) => spelling.TryGetValue(heard, out string s) ? s : heard;
-                    void Report(string heard, List<double> scores)
+                    // One utterance: its text, spelled as the phrase was added, and the mean posterior of its words.
+                    void Report(string heard)
                     {
                         if (string.IsNullOrEmpty(heard)) return;
-                        float confidence = scores.Count == 0 ? 0 : (float)scores.Average();
-                        SpeechRecognized?.Invoke(this, new SpeechRecognizedEventArgs(new RecognitionResult(Spelled(heard), confidence)));
+                        float confidence = posteriors.Count == 0 ? 0 : (float)posteriors.Average();
+                        SpeechRecognized?.Invoke(this, new SpeechRecognizedEventArgs(new RecognitionResult(spelling.GetValueOrDefault(heard, heard), confidence)));
                     }
                 }
                 catch (Exception e) { error = e; }
