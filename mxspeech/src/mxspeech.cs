@@ -731,7 +731,7 @@ internal static class MxSpeech
         string words = a.Length > 3 ? a[3] : "-";
         string language = a.Length > 4 ? a[4] : "";
         if (language == "-") language = "";
-        string heard = "", answer = "";
+        string answer = "";
         string extra = a.Length > 5 ? a[5].Trim() : "";
         // Extra text other than "-" switches to question-and-answer mode, with that text as the
         // instruction.
