@@ -571,7 +571,7 @@ internal static class MxSpeech
                 bw.Write(36 + bytes.Length);
                 bw.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt "));
                 bw.Write(16);
-                bw.Write((ushort)1);
+                bw.Write(fmt.wFormatTag);
                 bw.Write(fmt.nChannels);
                 bw.Write(fmt.nSamplesPerSec);
                 bw.Write(fmt.nAvgBytesPerSec);
