@@ -46,28 +46,28 @@ static class MxBle {
 
     static string statusFile;
 
-    static int Main(string[] a)
+    static int Main(string[] args)
     {
         try
         {
-            if (a.Length == 0)
+            if (args.Length == 0)
             {
                 Console.WriteLine("ERR: usage: mxble scan [seconds] | bridge <name-or-address> <port>");
                 return 2;
             }
-            switch (a[0].ToLowerInvariant())
+            switch (args[0].ToLowerInvariant())
             {
                 case "scan":
                     // Default scan time is 5 seconds, and unparsable arguments fall back to the
                     // defaults.
-                    return Scan(a.Length > 1 ? ToInt(a[1], 5) : 5);
+                    return Scan(args.Length > 1 ? ToInt(args[1], 5) : 5);
                 case "findwifi":
-                    return FindWifi(a.Length > 1 ? ToInt(a[1], 8765) : 8765);
+                    return FindWifi(args.Length > 1 ? ToInt(args[1], 8765) : 8765);
                 case "bridge":
-                    if (a.Length < 3) { Console.WriteLine("ERR: usage: mxble bridge <name-or-address> <port>"); return 2; }
-                    return Bridge(a[1], ToInt(a[2], 8766));
+                    if (args.Length < 3) { Console.WriteLine("ERR: usage: mxble bridge <name-or-address> <port>"); return 2; }
+                    return Bridge(args[1], ToInt(args[2], 8766));
                 default:
-                    Console.WriteLine("ERR: unknown command " + a[0]);
+                    Console.WriteLine("ERR: unknown command " + args[0]);
                     return 2;
             }
         }

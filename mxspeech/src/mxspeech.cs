@@ -78,24 +78,24 @@ internal static class MxSpeech
         public IntPtr reserved;
     }
 
-    private static int Main(string[] a)
+    private static int Main(string[] args)
     {
         try
         {
-            if (a.Length == 0)
+            if (args.Length == 0)
             {
                 Console.WriteLine("ERR: usage: mxspeech recognizers | listen <seconds> [words] [culture] | file <wav> [words] [culture] | say <text> <out.wav>");
                 return 2;
             }
-            string mode = a[0].ToLowerInvariant();
+            string mode = args[0].ToLowerInvariant();
             if (mode == "recognizers") return Recognizers();
-            if (mode == "listen") return ListenSafe(a);
-            if (mode == "file") return Recognise(a, false);
-            if (mode == "say") return Say(a);
-            if (mode == "record") return Record(a);
-            if (mode == "cloud") return Cloud(a, true);
-            if (mode == "cloudfile") return Cloud(a, false);
-            Console.WriteLine("ERR: unknown command " + a[0]);
+            if (mode == "listen") return ListenSafe(args);
+            if (mode == "file") return Recognise(args, false);
+            if (mode == "say") return Say(args);
+            if (mode == "record") return Record(args);
+            if (mode == "cloud") return Cloud(args, true);
+            if (mode == "cloudfile") return Cloud(args, false);
+            Console.WriteLine("ERR: unknown command " + args[0]);
             return 2;
         }
         catch (Exception e)
@@ -155,10 +155,10 @@ internal static class MxSpeech
 
     /// Never let one failure hide the other: when live recognition fails, the sound is recorded and
     /// recognised from a file, and if that fails too both errors are reported
-    private static int ListenSafe(string[] a)
+    private static int ListenSafe(string[] args)
     {
         string engineError;
-        try { return Recognise(a, true); }
+        try { return Recognise(args, true); }
         catch (Exception e) { engineError = e.GetType().Name + ": " + e.Message.Replace("\r", " ").Replace("\n", " "); }
         string file = Path.Combine(Path.GetTempPath(), "mxspeech_" + Guid.NewGuid().ToString("N") + ".wav");
         try
@@ -166,13 +166,13 @@ internal static class MxSpeech
             double seconds = 5;
             // A seconds value that does not parse becomes 0 and so falls back to 5. Any value is
             // kept between 1 and 60.
-            if (a.Length > 1) double.TryParse(a[1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds);
+            if (args.Length > 1) double.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds);
             if (seconds < 1) seconds = 5;
             if (seconds > 60) seconds = 60;
             RecordWav(seconds, file);
             // The arguments are rebuilt as a "file" command so the recorded WAV takes the same
             // path as file recognition.
-            string[] fa = new string[] { "file", file, a.Length > 2 ? a[2] : "-", a.Length > 3 ? a[3] : "" };
+            string[] fa = new string[] { "file", file, args.Length > 2 ? args[2] : "-", args.Length > 3 ? args[3] : "" };
             return Recognise(fa, false);
         }
         catch (Exception re)
@@ -237,17 +237,17 @@ internal static class MxSpeech
         return (s ?? "").Replace("\r", " ").Replace("\n", " ").Trim();
     }
 
-    private static int Recognise(string[] a, bool live)
+    private static int Recognise(string[] args, bool live)
     {
         // The first try lowers the rejection threshold. If the engine rejects that run with
         // InvalidOperationException, the whole recognition is repeated with default settings.
-        try { return RecogniseOnce(a, live, true); }
-        catch (InvalidOperationException) { return RecogniseOnce(a, live, false); }
+        try { return RecogniseOnce(args, live, true); }
+        catch (InvalidOperationException) { return RecogniseOnce(args, live, false); }
     }
 
-    private static int RecogniseOnce(string[] a, bool live, bool lowThreshold)
+    private static int RecogniseOnce(string[] args, bool live, bool lowThreshold)
     {
-        if (a.Length < 2)
+        if (args.Length < 2)
         {
             Console.WriteLine("ERR: missing argument");
             return 2;
@@ -256,13 +256,13 @@ internal static class MxSpeech
         string file = null;
         if (live)
         {
-            double.TryParse(a[1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds);
+            double.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds);
             if (seconds < 1) seconds = 5;
             if (seconds > 60) seconds = 60;
         }
-        else file = a[1];
-        string words = a.Length > 2 ? a[2] : "-";
-        string culture = a.Length > 3 ? a[3] : "";
+        else file = args[1];
+        string words = args.Length > 2 ? args[2] : "-";
+        string culture = args.Length > 3 ? args[3] : "";
         RecognizerInfo pick = Pick(culture);
         using (SpeechRecognitionEngine engine = new SpeechRecognitionEngine(pick))
         {
@@ -387,17 +387,17 @@ internal static class MxSpeech
         return 0;
     }
 
-    private static int Say(string[] a)
+    private static int Say(string[] args)
     {
-        if (a.Length < 3)
+        if (args.Length < 3)
         {
             Console.WriteLine("ERR: usage: mxspeech say <text> <out.wav>");
             return 2;
         }
         using (SpeechSynthesizer syn = new SpeechSynthesizer())
         {
-            syn.SetOutputToWaveFile(a[2]);
-            syn.Speak(a[1]);
+            syn.SetOutputToWaveFile(args[2]);
+            syn.Speak(args[1]);
         }
         Console.WriteLine("OK");
         return 0;
@@ -616,18 +616,18 @@ internal static class MxSpeech
         }
     }
 
-    private static int Record(string[] a)
+    private static int Record(string[] args)
     {
-        if (a.Length < 3)
+        if (args.Length < 3)
         {
             Console.WriteLine("ERR: usage: mxspeech record <seconds> <out.wav>");
             return 2;
         }
         double seconds;
-        double.TryParse(a[1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds);
+        double.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds);
         if (seconds < 1) seconds = 5;
         if (seconds > 60) seconds = 60;
-        RecordWav(seconds, a[2]);
+        RecordWav(seconds, args[2]);
         Console.WriteLine("OK");
         return 0;
     }
@@ -709,14 +709,14 @@ internal static class MxSpeech
     ///
     /// The service returns one transcript without a score, so no alt= lines are written and the
     /// confidence is a fixed value.
-    private static int Cloud(string[] a, bool live)
+    private static int Cloud(string[] args, bool live)
     {
-        if (a.Length < 3)
+        if (args.Length < 3)
         {
             Console.WriteLine("ERR: usage: mxspeech cloud <gemini|openai> <seconds> [words] [language]  |  cloudfile <gemini|openai> <wav> [words] [language]");
             return 2;
         }
-        string provider = a[1].ToLowerInvariant();
+        string provider = args[1].ToLowerInvariant();
         if (provider != "gemini" && provider != "openai")
         {
             Console.WriteLine("ERR: the cloud AI must be gemini or openai");
@@ -728,11 +728,11 @@ internal static class MxSpeech
             Console.WriteLine("ERR: no " + provider + " API key (AI Setting)");
             return 2;
         }
-        string words = a.Length > 3 ? a[3] : "-";
-        string language = a.Length > 4 ? a[4] : "";
+        string words = args.Length > 3 ? args[3] : "-";
+        string language = args.Length > 4 ? args[4] : "";
         if (language == "-") language = "";
         string answer = "";
-        string extra = a.Length > 5 ? a[5].Trim() : "";
+        string extra = args.Length > 5 ? args[5].Trim() : "";
         // Extra text other than "-" switches to question-and-answer mode, with that text as the
         // instruction.
         bool chatting = extra.Length > 0 && extra != "-";
@@ -742,7 +742,7 @@ internal static class MxSpeech
         if (live)
         {
             double seconds;
-            double.TryParse(a[2], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds);
+            double.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds);
             if (seconds < 1) seconds = 5;
             if (seconds > 60) seconds = 60;
             // A fixed temporary name is used, and the file is deleted in the finally block below.
@@ -750,7 +750,7 @@ internal static class MxSpeech
             deleteAfter = true;
             RecordWav(seconds, file);
         }
-        else file = a[2];
+        else file = args[2];
         try
         {
             byte[] audio = File.ReadAllBytes(file);
