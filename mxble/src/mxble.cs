@@ -92,7 +92,7 @@ static class MxBle {
         return e;
     }
 
-    static int ToInt(string s, int d) { int v; return int.TryParse(s, out v) ? v : d; }
+    static int ToInt(string s, int fallback) { int v; return int.TryParse(s, out v) ? v : fallback; }
 
     // Connection status for the configuration tool: it reads the file to know when the BLE link is ready.
     // Content: "STARTING" (resolving/waiting), "OK" (ready to use), "ERR: <message>" (failed).

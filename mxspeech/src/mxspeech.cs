@@ -172,8 +172,8 @@ internal static class MxSpeech
             RecordWav(seconds, file);
             // The arguments are rebuilt as a "file" command so the recorded WAV takes the same
             // path as file recognition.
-            string[] fa = new string[] { "file", file, args.Length > 2 ? args[2] : "-", args.Length > 3 ? args[3] : "" };
-            return Recognise(fa, false);
+            string[] fileArgs = new string[] { "file", file, args.Length > 2 ? args[2] : "-", args.Length > 3 ? args[3] : "" };
+            return Recognise(fileArgs, false);
         }
         catch (Exception re)
         {
@@ -409,10 +409,10 @@ internal static class MxSpeech
     {
         try
         {
-            string dir = Environment.GetEnvironmentVariable("MXSPEECH_MARK");
+            string marker = Environment.GetEnvironmentVariable("MXSPEECH_MARK");
             // The marker path is the variable's value plus the suffix. For example, "C:\t\m" gives
             // "C:\t\m.rec" and "C:\t\m.recend".
-            if (!string.IsNullOrEmpty(dir)) File.WriteAllText(dir + suffix, "1");
+            if (!string.IsNullOrEmpty(marker)) File.WriteAllText(marker + suffix, "1");
         }
         catch { }
     }
@@ -661,9 +661,9 @@ internal static class MxSpeech
     {
         // Only the first value for the key is taken, with its JSON escapes undone by
         // Regex.Unescape.
-        System.Text.RegularExpressions.Match mm = System.Text.RegularExpressions.Regex.Match(json, "\"" + key + "\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
-        if (!mm.Success) return "";
-        return System.Text.RegularExpressions.Regex.Unescape(mm.Groups[1].Value);
+        System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(json, "\"" + key + "\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
+        if (!match.Success) return "";
+        return System.Text.RegularExpressions.Regex.Unescape(match.Groups[1].Value);
     }
 
     private static string Post(string url, string contentType, byte[] body, string headerName, string headerValue)
@@ -694,8 +694,8 @@ internal static class MxSpeech
             if (e.Response != null)
                 using (System.IO.StreamReader r = new System.IO.StreamReader(e.Response.GetResponseStream(), System.Text.Encoding.UTF8))
                 {
-                    string body2 = r.ReadToEnd();
-                    string said = JsonText(body2, "message");
+                    string errorBody = r.ReadToEnd();
+                    string said = JsonText(errorBody, "message");
                     // The error becomes the HTTP status code plus the service's "message" field.
                     // For example, "401 <message>", or the WebException text when the body has no
                     // message.
@@ -732,10 +732,9 @@ internal static class MxSpeech
         string language = args.Length > 4 ? args[4] : "";
         if (language == "-") language = "";
         string answer = "";
-        string extra = args.Length > 5 ? args[5].Trim() : "";
-        // Extra text other than "-" switches to question-and-answer mode, with that text as the
-        // instruction.
-        bool chatting = extra.Length > 0 && extra != "-";
+        string instruction = args.Length > 5 ? args[5].Trim() : "";
+        // An instruction other than "-" switches to question-and-answer mode.
+        bool chatting = instruction.Length > 0 && instruction != "-";
         string answerError = "";
         string file;
         bool deleteAfter = false;
@@ -761,18 +760,18 @@ internal static class MxSpeech
             {
                 string ask = "Transcribe the speech in this audio exactly, in its own language. Reply with only the words that were spoken, nothing else. If nobody speaks, reply with the single word NOSPEECH.";
                 if (chatting)
-                    ask = "Listen to this audio. It is a spoken question or request. Reply in exactly this format and nothing else:\nHEARD: <exactly what was said, in its own language>\nANSWER: <your answer to it>\nHow to answer: " + extra + "\nIf nobody speaks, reply with the single word NOSPEECH.";
+                    ask = "Listen to this audio. It is a spoken question or request. Reply in exactly this format and nothing else:\nHEARD: <exactly what was said, in its own language>\nANSWER: <your answer to it>\nHow to answer: " + instruction + "\nIf nobody speaks, reply with the single word NOSPEECH.";
                 else if (list.Length > 0)
                     ask = "The speaker says one short command, one of: " + list + ". Reply with only that command, exactly as written in the list. If the speech is none of them, reply with the words that were spoken. If nobody speaks, reply with the single word NOSPEECH.";
-                string body2 = "{\"contents\":[{\"parts\":[{\"text\":\"" + JsonEsc(ask) + "\"},{\"inline_data\":{\"mime_type\":\"audio/wav\",\"data\":\"" + Convert.ToBase64String(audio) + "\"}}]}]}";
-                string reply = Post("https://generativelanguage.googleapis.com/v1beta/models/gemini-3.5-flash-lite:generateContent", "application/json", System.Text.Encoding.UTF8.GetBytes(body2), "x-goog-api-key", key);
+                string request = "{\"contents\":[{\"parts\":[{\"text\":\"" + JsonEsc(ask) + "\"},{\"inline_data\":{\"mime_type\":\"audio/wav\",\"data\":\"" + Convert.ToBase64String(audio) + "\"}}]}]}";
+                string reply = Post("https://generativelanguage.googleapis.com/v1beta/models/gemini-3.5-flash-lite:generateContent", "application/json", System.Text.Encoding.UTF8.GetBytes(request), "x-goog-api-key", key);
                 text = JsonText(reply, "text");
                 if (chatting)
                 {
                     // The reply is split at HEARD: and ANSWER:. When that format is missing, the
                     // whole reply is kept as the transcript and the answer stays empty.
-                    System.Text.RegularExpressions.Match mm = System.Text.RegularExpressions.Regex.Match(text, "HEARD:\\s*(.*?)\\s*ANSWER:\\s*(.*)$", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                    if (mm.Success) { text = mm.Groups[1].Value; answer = mm.Groups[2].Value; }
+                    System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(text, "HEARD:\\s*(.*?)\\s*ANSWER:\\s*(.*)$", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    if (match.Success) { text = match.Groups[1].Value; answer = match.Groups[2].Value; }
                 }
             }
             else
@@ -802,9 +801,9 @@ internal static class MxSpeech
                 {
                     try
                     {
-                        string ask = "{\"model\":\"gpt-4o-mini\",\"messages\":[{\"role\":\"system\",\"content\":\"" + JsonEsc(extra) + "\"},{\"role\":\"user\",\"content\":\"" + JsonEsc(Clean(text)) + "\"}]}";
-                        string reply2 = Post("https://api.openai.com/v1/chat/completions", "application/json", System.Text.Encoding.UTF8.GetBytes(ask), "Authorization", "Bearer " + key);
-                        answer = JsonText(reply2, "content");
+                        string ask = "{\"model\":\"gpt-4o-mini\",\"messages\":[{\"role\":\"system\",\"content\":\"" + JsonEsc(instruction) + "\"},{\"role\":\"user\",\"content\":\"" + JsonEsc(Clean(text)) + "\"}]}";
+                        string chatReply = Post("https://api.openai.com/v1/chat/completions", "application/json", System.Text.Encoding.UTF8.GetBytes(ask), "Authorization", "Bearer " + key);
+                        answer = JsonText(chatReply, "content");
                     }
                     catch (Exception chatEx)
                     {
