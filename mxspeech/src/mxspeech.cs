@@ -221,7 +221,7 @@ internal static class MxSpeech
         // without a data chunk, is handed to the engine as it is.
         if (dataOffset < 0 || bits != 16 || (chans != 1 && chans != 2))
         {
-            /// Nothing parseable - let the engine try to read the file itself
+            // Nothing parseable - let the engine try to read the file itself
             engine.SetInputToWaveFile(file);
             return;
         }
@@ -266,7 +266,7 @@ internal static class MxSpeech
         RecognizerInfo pick = Pick(culture);
         using (SpeechRecognitionEngine engine = new SpeechRecognitionEngine(pick))
         {
-            /// A command list means only those words can come out at all
+            // A command list means only those words can come out at all
             if (!string.IsNullOrEmpty(words) && words != "-")
             {
                 Choices ch = new Choices();
@@ -322,7 +322,7 @@ internal static class MxSpeech
                 }
                 else
                 {
-                    /// A file is already complete, so waiting ends at RecognizeCompleted
+                    // A file is already complete, so waiting ends at RecognizeCompleted
                     if (!fileDone.WaitOne(40000)) { try { engine.RecognizeAsyncCancel(); } catch { } }
                     Thread.Sleep(300);
                 }
@@ -446,7 +446,7 @@ internal static class MxSpeech
             // Only device errors, which carry the "microphone:" prefix, fall back to the waveIn
             // method. Any other error is passed on unchanged.
             if (!e.Message.StartsWith("microphone:")) throw;
-            /// A failing recording device still gets the second method
+            // A failing recording device still gets the second method
             try { RecordWavApi(seconds, file); }
             catch (Exception second) { throw new InvalidOperationException(e.Message + " / second method: " + second.Message); }
         }
@@ -689,7 +689,7 @@ internal static class MxSpeech
         }
         catch (System.Net.WebException e)
         {
-            /// The service's own JSON says why - a bad key, no credit or too much audio must reach the caller
+            // The service's own JSON says why - a bad key, no credit or too much audio must reach the caller
             string why = e.Message;
             if (e.Response != null)
                 using (System.IO.StreamReader r = new System.IO.StreamReader(e.Response.GetResponseStream(), System.Text.Encoding.UTF8))
@@ -753,7 +753,7 @@ internal static class MxSpeech
         try
         {
             byte[] audio = File.ReadAllBytes(file);
-            /// Only an explicit command list narrows what a run may answer
+            // Only an explicit command list narrows what a run may answer
             string list = (!string.IsNullOrEmpty(words) && words != "-") ? words : "";
             string text;
             if (provider == "gemini")
@@ -796,7 +796,7 @@ internal static class MxSpeech
                 body.Write(tail, 0, tail.Length);
                 string reply = Post("https://api.openai.com/v1/audio/transcriptions", "multipart/form-data; boundary=" + boundary, body.ToArray(), "Authorization", "Bearer " + key);
                 text = JsonText(reply, "text");
-                /// An answer is only asked for when there is a transcript
+                // An answer is only asked for when there is a transcript
                 if (chatting && Clean(text).Length > 0)
                 {
                     try
@@ -807,7 +807,7 @@ internal static class MxSpeech
                     }
                     catch (Exception chatEx)
                     {
-                        /// A failed answer must not lose the transcription that did come back
+                        // A failed answer must not lose the transcription that did come back
                         answerError = chatEx.Message;
                     }
                 }
@@ -825,7 +825,7 @@ internal static class MxSpeech
             {
                 Console.WriteLine("status=ok");
                 Console.WriteLine("text=" + text);
-                /// The service gives no score
+                // The service gives no score
                 Console.WriteLine("confidence=1.00");
             }
             if (chatting)
