@@ -683,7 +683,7 @@ internal static class MxSpeech
         using (System.IO.Stream s = req.GetRequestStream()) s.Write(body, 0, body.Length);
         try
         {
-            using (System.Net.HttpWebResponse res = (System.Net.HttpWebResponse)req.GetResponse())
+            using (System.Net.WebResponse res = req.GetResponse())
             using (System.IO.StreamReader r = new System.IO.StreamReader(res.GetResponseStream(), System.Text.Encoding.UTF8))
                 return r.ReadToEnd();
         }
